@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -30,6 +31,12 @@ namespace Altalix.Desktop
             InitializeComponent();
             LoadInbox();
             Closed += DashboardWindow_Closed;
+
+            // A token or secure link given to the program as its first argument opens once the
+            // dashboard is up.
+            var startupToken = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Args?.FirstOrDefault();
+            if (!string.IsNullOrWhiteSpace(startupToken))
+                Opened += (_, __) => new OpenTokenWindow(LoadInbox, startupToken).Show();
         }
 
         private void DashboardWindow_Closed(object? sender, EventArgs e)
@@ -363,7 +370,7 @@ namespace Altalix.Desktop
 
         private void OnOpenTokenClick(object? sender, RoutedEventArgs e)
         {
-            new OpenTokenWindow().Show();
+            new OpenTokenWindow(LoadInbox).Show();
         }
 
         private void OnHistoryClick(object? sender, RoutedEventArgs e)

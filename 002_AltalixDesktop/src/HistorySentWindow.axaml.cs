@@ -21,6 +21,8 @@ public partial class HistorySentWindow : Window
         RefreshSentList();
     }
 
+    private T FindControl<T>(string name) where T : Control => ControlExtensions.FindControl<T>(this, name)!;
+
     private void RefreshSentList()
     {
         // The flag stays set while Select All is reset below, so the reset is not taken as a user
