@@ -160,6 +160,11 @@ namespace Altalix.Desktop
         {
             if (_isUpdatingChecks) return;
 
+            // The row's binding writes IsChecked back only after this event, so the item takes the new
+            // value here before Select All is worked out.
+            if (sender is CheckBox { DataContext: InboxItemView view } box)
+                view.IsChecked = box.IsChecked == true;
+
             // Sync Select All header state
             _isUpdatingChecks = true;
             // The Count check matters because All() returns true on an empty list, which would

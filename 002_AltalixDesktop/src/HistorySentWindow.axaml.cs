@@ -145,6 +145,11 @@ public partial class HistorySentWindow : Window
         // pushing the new value back onto every row.
         if (_isUpdatingChecks) return;
 
+        // The row's binding writes IsChecked back only after this event, so the item takes the new
+        // value here before Select All is worked out.
+        if (sender is CheckBox { DataContext: SentItemView view } box)
+            view.IsChecked = box.IsChecked == true;
+
         _isUpdatingChecks = true;
 
         // The Count check matters because All() is true on an empty list, which would tick Select

@@ -25,6 +25,7 @@ using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(Altalix.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Altalix.Tests;
 
@@ -142,6 +143,29 @@ public static class TestApp
         login.Click("Login");
         await Until(() => Lifetime.Windows.OfType<DashboardWindow>().Count() > before, "the dashboard");
         return Lifetime.Windows.OfType<DashboardWindow>().Last();
+    }
+}
+
+/// <summary>
+/// Sends a message through the dashboard's Send window and waits for the window to close.
+/// </summary>
+public static class Compose
+{
+    public static async Task Send(DashboardWindow dashboard, string to, string subject, string body, string? attachment = null)
+    {
+        dashboard.Click("SendButton");
+        var send = TestApp.Open<SendWindow>();
+        send.Type("ToEmailBox", to);
+        send.Type("SubjectBox", subject);
+        send.Type("BodyBox", body);
+        if (attachment != null)
+        {
+            PickedFiles.Next = attachment;
+            send.Click("BrowseButton");
+            await TestApp.Until(() => send.Status().StartsWith("Attachment selected"), "the attachment");
+        }
+        send.Click("SendButton");
+        await TestApp.Until(() => !send.IsVisible, "the send window to close");
     }
 }
 
