@@ -160,8 +160,8 @@ namespace Altalix.Desktop
         {
             if (_isUpdatingChecks) return;
 
-            // The row's binding writes IsChecked back only after this event, so the item takes the new
-            // value here before Select All is worked out.
+            // The row's binding writes IsChecked back only after this event, so the item takes
+            // the new value here before Select All is worked out.
             if (sender is CheckBox { DataContext: InboxItemView view } box)
                 view.IsChecked = box.IsChecked == true;
 

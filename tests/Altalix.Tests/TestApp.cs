@@ -101,10 +101,11 @@ public static class TestApp
     {
         Window? dialog = null;
         await Until(() => (dialog = Lifetime.Windows.LastOrDefault(w => w.GetType() == typeof(Window) && w.IsVisible)) != null, "a message box");
-        var text = dialog!.GetLogicalDescendants().OfType<TextBlock>().First().Text ?? "";
-        dialog.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == button)
+        var box = dialog!;
+        var text = box.GetLogicalDescendants().OfType<TextBlock>().First().Text ?? "";
+        box.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == button)
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Until(() => !dialog.IsVisible, "the message box to close");
+        await Until(() => !box.IsVisible, "the message box to close");
         return text;
     }
 
