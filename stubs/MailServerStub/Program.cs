@@ -23,8 +23,8 @@ public static class MailServerStub
         public string? PublicKeyB64;
     }
 
-    private record Message(string ToEmail, string Subject, string Ciphertext, string Iv, string KemCiphertext,
-        string DeleteSecret, string SenderUser, string SenderEmail);
+    private record Message(string Ciphertext, string Iv, string KemCiphertext, string DeleteSecret, string SenderUser,
+        string SenderEmail);
 
     public record Credentials(string? Username, string? Email, string? Password);
     public record KeyBody(string? PublicKeyB64);
@@ -63,9 +63,9 @@ public static class MailServerStub
 
             lock (Gate)
             {
-                if (Accounts.Any(a => Same(a.Username, username)))
+                if (ByUsername(username) != null)
                     return Error(409, "Username is already taken.");
-                if (Accounts.Any(a => Same(a.Email, email)))
+                if (ByEmail(email) != null)
                     return Error(409, "Email is already registered.");
 
                 var account = new Account { Username = username, Email = email };
@@ -94,7 +94,7 @@ public static class MailServerStub
         {
             lock (Gate)
             {
-                var account = Accounts.FirstOrDefault(a => Same(a.Username, body.Username?.Trim() ?? ""));
+                var account = ByUsername(body.Username);
                 if (account == null || !CryptographicOperations.FixedTimeEquals(account.Hash, HashPassword(body.Password ?? "", account.Salt)))
                     return Error(401, "Invalid username or password.");
 
@@ -117,8 +117,8 @@ public static class MailServerStub
         {
             lock (Gate)
             {
-                var account = Accounts.FirstOrDefault(a => Same(a.Username, body.Username?.Trim() ?? "") && Same(a.Email, body.Email?.Trim() ?? ""));
-                if (account == null)
+                var account = ByUsername(body.Username);
+                if (account == null || account != ByEmail(body.Email))
                     return Error(404, "No account matches this username and email.");
 
                 var id = NewToken();
@@ -141,7 +141,7 @@ public static class MailServerStub
         {
             lock (Gate)
             {
-                var account = Accounts.FirstOrDefault(a => Same(a.Email, body.Email?.Trim() ?? ""));
+                var account = ByEmail(body.Email);
                 if (account == null)
                     return Error(404, "No account is registered with this email.");
 
@@ -196,8 +196,8 @@ public static class MailServerStub
 
         app.MapGet("/api/keys", (string? email, HttpRequest req) => WithSession(req, _ =>
         {
-            var owner = Accounts.FirstOrDefault(a => Same(a.Email, email?.Trim() ?? "") && a.PublicKeyB64 != null);
-            return owner == null
+            var owner = ByEmail(email);
+            return owner?.PublicKeyB64 == null
                 ? Error(404, "No key found for this email.")
                 : Results.Json(new { email = owner.Email, publicKeyB64 = owner.PublicKeyB64 });
         }));
@@ -235,7 +235,7 @@ public static class MailServerStub
 
         app.MapPost("/api/send", (SendBody body, HttpRequest req) => WithSession(req, account =>
         {
-            var recipient = Accounts.FirstOrDefault(a => Same(a.Email, body.ToEmail?.Trim() ?? ""));
+            var recipient = ByEmail(body.ToEmail);
             if (recipient == null)
                 return Error(404, "Recipient is not registered.");
             if (string.IsNullOrWhiteSpace(body.CipherB64) || string.IsNullOrWhiteSpace(body.IvB64) || string.IsNullOrWhiteSpace(body.KemCipherB64))
@@ -248,8 +248,7 @@ public static class MailServerStub
                 ScanTokens.Remove(body.AttachmentScanToken);
 
             var token = NewToken();
-            Messages[token] = new Message(recipient.Email, body.Subject ?? "", body.CipherB64, body.IvB64, body.KemCipherB64,
-                NewToken(), account.Username, account.Email);
+            Messages[token] = new Message(body.CipherB64, body.IvB64, body.KemCipherB64, NewToken(), account.Username, account.Email);
             SendMail(recipient.Email, $"Secure message from {account.Username}: {body.Subject}",
                 $"Open it in Altalix with this link:\n{Root(req)}/e/{token}\naltalix://open?token={token}");
             return Results.Json(new { ok = true });
@@ -294,7 +293,7 @@ public static class MailServerStub
         {
             lock (Gate)
             {
-                var account = Accounts.FirstOrDefault(a => Same(a.Username, body.Username?.Trim() ?? ""));
+                var account = ByUsername(body.Username);
                 if (account == null)
                     return Error(404, "No such account.");
 
@@ -337,7 +336,11 @@ public static class MailServerStub
     private static byte[] HashPassword(string password, byte[] salt) =>
         Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
 
-    private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+    private static Account? ByUsername(string? username) =>
+        Accounts.FirstOrDefault(a => string.Equals(a.Username, username?.Trim(), StringComparison.OrdinalIgnoreCase));
+
+    private static Account? ByEmail(string? email) =>
+        Accounts.FirstOrDefault(a => string.Equals(a.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase));
 
     private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 
