@@ -238,9 +238,9 @@ namespace Altalix.Desktop
 
         private async void OnDeleteAllClick(object? sender, RoutedEventArgs e)
         {
-            // This checks the filtered view, not the store. When the sender filter hides every
-            // message, this prompt appears even if stored messages exist.
-            if (_viewItems.Count == 0)
+            // This checks the store, not the filtered view, so messages the sender filter hides
+            // still count.
+            if (WalletStore.Load().Count == 0)
             {
                 await ShowMessage("There are no local decrypted emails to delete.");
                 return;
@@ -385,12 +385,13 @@ namespace Altalix.Desktop
 
         private async Task ShowMessage(string message)
         {
+            using var icon = Avalonia.Platform.AssetLoader.Open(new Uri("avares://Altalix.Desktop/Assets/Altalix-ICO.ico"));
             var dialog = new Window
             {
                 Width = 360,
                 Height = 180,
                 Title = "Altalix",
-                Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri("avares://Altalix.Desktop/Assets/Altalix-ICO.ico"))),
+                Icon = new WindowIcon(icon),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Background = Brush.Parse("#F8FCF5")
             };

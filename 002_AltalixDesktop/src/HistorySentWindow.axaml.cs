@@ -214,9 +214,9 @@ public partial class HistorySentWindow : Window
 
     private async void OnDeleteAllClick(object? sender, RoutedEventArgs e)
     {
-        // The guard counts only the filtered rows, so it refuses when the search hides every
-        // entry. DeleteAll still removes every stored entry, including rows the filter hides.
-        if (_viewItems.Count == 0)
+        // The guard counts the stored entries, not the filtered rows. DeleteAll removes every
+        // stored entry, including rows the filter hides.
+        if (SentStore.Load().Count == 0)
         {
             await ShowMessage("There are no local sent emails to delete.");
             return;
@@ -321,12 +321,13 @@ public partial class HistorySentWindow : Window
     /// </summary>
     private async System.Threading.Tasks.Task ShowMessage(string message)
     {
+        using var icon = Avalonia.Platform.AssetLoader.Open(new Uri("avares://Altalix.Desktop/Assets/Altalix-ICO.ico"));
         var dialog = new Window
         {
             Width = 360,
             Height = 180,
             Title = "Altalix",
-            Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri("avares://Altalix.Desktop/Assets/Altalix-ICO.ico"))),
+            Icon = new WindowIcon(icon),
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Background = Brush.Parse("#F8FCF5")
         };

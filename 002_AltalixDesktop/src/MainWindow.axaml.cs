@@ -120,12 +120,13 @@ namespace Altalix.Desktop
 
         private async Task ShowMessage(string message)
         {
+            using var icon = Avalonia.Platform.AssetLoader.Open(new Uri("avares://Altalix.Desktop/Assets/Altalix-ICO.ico"));
             var dialog = new Window
             {
                 Width = 360,
                 Height = 180,
                 Title = "Altalix",
-                Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri("avares://Altalix.Desktop/Assets/Altalix-ICO.ico"))),
+                Icon = new WindowIcon(icon),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Background = Avalonia.Media.Brush.Parse("#F8FCF5")
             };

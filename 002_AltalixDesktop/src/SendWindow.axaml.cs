@@ -124,9 +124,9 @@ namespace Altalix.Desktop
                 {
                     SetStatus("Scanning attachment for malware and explicit content...", "#1F4E79");
 
-                    // The scan reads the file from its path. The envelope carries the bytes loaded
-                    // when Browse was clicked.
-                    var scanResult = await ApiClient.ScanAttachmentAsync(_attachmentFullPath);
+                    // The scan checks the bytes loaded when Browse was clicked, the same bytes the
+                    // envelope carries.
+                    var scanResult = await ApiClient.ScanAttachmentAsync(_attachmentBytes!, _attachmentFileName!);
 
                     // All three are required. The token goes to the server with the payload as
                     // attachmentScanToken.

@@ -47,6 +47,7 @@ public class MailTests
         send.Click("BrowseButton");
         await Until(() => send.Status() == "Attachment selected: eicar.txt", "the attachment");
         Assert.Equal(eicar, send.Control<TextBox>("AttachmentPathBox").Text);
+        File.WriteAllText(eicar, "changed after Browse");
         await Expect("Attachment blocked: eicar.txt holds the EICAR test signature.");
 
         send.Click("ClearAttachmentButton");

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -115,13 +114,13 @@ namespace Altalix.Core.Api
             await CallAsync(HttpMethod.Post, "/api/invite", Json(new { toEmail, subject }));
         }
 
-        public static async Task<ScanResult> ScanAttachmentAsync(string filePath)
+        public static async Task<ScanResult> ScanAttachmentAsync(byte[] fileBytes, string fileName)
         {
-            var file = new ByteArrayContent(await File.ReadAllBytesAsync(filePath));
+            var file = new ByteArrayContent(fileBytes);
             file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
             var form = new MultipartFormDataContent();
-            form.Add(file, "file", Path.GetFileName(filePath));
+            form.Add(file, "file", fileName);
 
             var text = await CallAsync(HttpMethod.Post, "/api/scan", form);
             return JsonConvert.DeserializeObject<ScanResult>(text) ?? new ScanResult();
