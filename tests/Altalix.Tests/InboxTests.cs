@@ -142,7 +142,13 @@ public class InboxTests
     public async Task Backup_exports_inbox_and_sent_and_imports_them_without_duplicates()
     {
         NewLocalUser();
-        WalletStore.Add(Received("erin", "Kept"));
+        foreach (var text in new[] { "attached text", "other text" })
+        {
+            var withFile = Received("erin", "Kept");
+            withFile.AttachmentFilePath = NewFile("same.txt");
+            File.WriteAllText(withFile.AttachmentFilePath, text);
+            WalletStore.Add(withFile);
+        }
         SentStore.Add(Sent("frank", "Kept too"));
         var dashboard = new DashboardWindow();
         dashboard.Show();
@@ -156,14 +162,18 @@ public class InboxTests
 
         PickedFiles.Next = backup;
         dashboard.Click("ImportButton");
-        Assert.Equal("Import completed.\nInbox added: 1\nSent added: 1", await Answer());
-        Assert.Equal(1, dashboard.Control<ListBox>("InboxList").ItemCount);
+        Assert.Equal("Import completed.\nInbox added: 2\nSent added: 1", await Answer());
+        Assert.Equal(2, dashboard.Control<ListBox>("InboxList").ItemCount);
+        Assert.Equal(new[] { "other text", "attached text" }, WalletStore.Load().Select(i => File.ReadAllText(i.AttachmentFilePath!)));
         Assert.Equal("Kept too", Assert.Single(SentStore.Load()).Subject);
 
         PickedFiles.Next = backup;
+        dashboard.Click("ExportButton");
+        Assert.Equal("Export completed successfully.", await Answer());
+        PickedFiles.Next = backup;
         dashboard.Click("ImportButton");
         Assert.Equal("Import completed.\nInbox added: 0\nSent added: 0", await Answer());
-        Assert.Single(WalletStore.Load());
+        Assert.Equal(2, WalletStore.Load().Count);
     }
 
     [AvaloniaFact]

@@ -172,7 +172,7 @@ namespace Altalix.Core.Storage
                 .Select(x =>
                 {
                     if (string.IsNullOrWhiteSpace(x.Id)) x.Id = Guid.NewGuid().ToString("n");
-                    if (x.SentAt == default) x.SentAt = DateTime.UtcNow;
+                    if (x.SentAt == default) x.SentAt = DateTime.Now;
                     return x;
                 })
                 .OrderByDescending(x => x.SentAt)

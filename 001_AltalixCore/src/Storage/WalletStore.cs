@@ -165,7 +165,7 @@ namespace Altalix.Core.Storage
             foreach (var it in incoming)
             {
                 if (string.IsNullOrWhiteSpace(it.Id)) it.Id = Guid.NewGuid().ToString("n");
-                if (it.ReceivedAt == default) it.ReceivedAt = DateTime.UtcNow;
+                if (it.ReceivedAt == default) it.ReceivedAt = DateTime.Now;
 
                 // restore packaged attachment from export bundle
                 if (!string.IsNullOrWhiteSpace(it.AttachmentFilePath))
@@ -174,8 +174,12 @@ namespace Altalix.Core.Storage
 
                     if (File.Exists(sourcePath))
                     {
+                        // Each attachment gets its own folder, so items whose files share a name
+                        // never overwrite each other.
+                        var folder = Path.Combine(importedAttachmentsDir, Guid.NewGuid().ToString("n"));
+                        Directory.CreateDirectory(folder);
                         var fileName = Path.GetFileName(sourcePath);
-                        var dest = Path.Combine(importedAttachmentsDir, fileName);
+                        var dest = Path.Combine(folder, fileName);
                         File.Copy(sourcePath, dest, overwrite: true);
                         it.AttachmentFilePath = dest;
                     }
