@@ -174,6 +174,7 @@ public class InboxTests
         dashboard.Click("ImportButton");
         Assert.Equal("Import completed.\nInbox added: 0\nSent added: 0", await Answer());
         Assert.Equal(2, WalletStore.Load().Count);
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(WalletStore.UserAttachmentRoot, "Imported"), "*", SearchOption.AllDirectories).Length);
     }
 
     [AvaloniaFact]

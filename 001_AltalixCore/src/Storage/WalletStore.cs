@@ -161,6 +161,8 @@ namespace Altalix.Core.Storage
 
             var importedAttachmentsDir = Path.Combine(WalletStore.UserAttachmentRoot, "Imported");
             Directory.CreateDirectory(importedAttachmentsDir);
+            // Items already stored are skipped by the merge below, so their files are not copied again.
+            var storedIds = merge ? new HashSet<string>(Load().Select(x => x.Id ?? ""), StringComparer.OrdinalIgnoreCase) : new HashSet<string>();
 
             foreach (var it in incoming)
             {
@@ -172,7 +174,7 @@ namespace Altalix.Core.Storage
                 {
                     var sourcePath = Path.Combine(sourceBundleDir, it.AttachmentFilePath);
 
-                    if (File.Exists(sourcePath))
+                    if (File.Exists(sourcePath) && !storedIds.Contains(it.Id))
                     {
                         // Each attachment gets its own folder, so items whose files share a name
                         // never overwrite each other.
