@@ -18,38 +18,35 @@ public partial class OpenTokenWindow : Window
     {
     }
 
-   public OpenTokenWindow(Action? onDone, string? startupToken = null)
-{
-    _onDone = onDone;
-    _prefilledToken = startupToken;
-    InitializeComponent();
+    public OpenTokenWindow(Action? onDone, string? startupToken = null)
+    {
+        _onDone = onDone;
+        _prefilledToken = startupToken;
+        InitializeComponent();
 
-    var openButton = this.FindControl<Button>("OpenButton");
-    var backButton = this.FindControl<Button>("BackButton");
+        var openButton = this.FindControl<Button>("OpenButton");
+        var backButton = this.FindControl<Button>("BackButton");
 
-    if (openButton != null) openButton.Click += Open_Click;
-    if (backButton != null) backButton.Click += Back_Click;
+        if (openButton != null) openButton.Click += Open_Click;
+        if (backButton != null) backButton.Click += Back_Click;
 
-    // Auto-fill once UI is actually ready
-    this.Opened += OpenTokenWindow_Opened;
-}
-
-
-
+        // Auto-fill once UI is actually ready
+        this.Opened += OpenTokenWindow_Opened;
+    }
 
     private void OpenTokenWindow_Opened(object? sender, EventArgs e)
-{
-    if (!string.IsNullOrWhiteSpace(_prefilledToken))
     {
-        var tokenBox = this.FindControl<TextBox>("TokenBox");
-        if (tokenBox != null)
-            tokenBox.Text = _prefilledToken;
+        if (!string.IsNullOrWhiteSpace(_prefilledToken))
+        {
+            var tokenBox = this.FindControl<TextBox>("TokenBox");
+            if (tokenBox != null)
+                tokenBox.Text = _prefilledToken;
 
-        // Runs only when a non-blank startup token was given, so the window opens it without a
-        // click.
-        Open_Click(this, new RoutedEventArgs());
+            // Runs only when a non-blank startup token was given, so the window opens it without a
+            // click.
+            Open_Click(this, new RoutedEventArgs());
+        }
     }
-}
 
     private void Back_Click(object? sender, RoutedEventArgs e)
     {
