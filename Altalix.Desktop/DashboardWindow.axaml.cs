@@ -116,7 +116,7 @@ namespace Altalix.Desktop
 
         private void OnInboxSelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
-            var selected = (this.FindControl<ListBox>("InboxList"))?.SelectedItem as InboxItemView;
+            var selected = this.FindControl<ListBox>("InboxList")?.SelectedItem as InboxItemView;
             // Selection becomes null when ItemsSource is replaced; the preview then stays as
             // ClearPreview left it.
             if (selected is null || selected.Item is null) return;
@@ -354,12 +354,11 @@ namespace Altalix.Desktop
                 // Reloads so newly imported inbox messages appear before the result dialog opens.
                 LoadInbox();
 
-                // Item1 is the inbox count added and Item2 the sent count added.
-                await ShowMessage($"Import completed.\nInbox added: {importResult.Item1}\nSent added: {importResult.Item2}");
+                await ShowMessage($"Import completed.\nInbox added: {importResult.inboxAdded}\nSent added: {importResult.sentAdded}");
                 var status = this.FindControl<TextBlock>("StatusText");
                 if (status != null)
                 {
-                    status.Text = $"Imported Inbox {importResult.Item1}, Sent {importResult.Item2}";
+                    status.Text = $"Imported Inbox {importResult.inboxAdded}, Sent {importResult.sentAdded}";
                 }
             }
             catch (Exception ex)

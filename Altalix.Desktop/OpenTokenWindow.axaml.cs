@@ -131,9 +131,9 @@ public partial class OpenTokenWindow : Window
             byte[] kyberSharedSecret = Kyber768.Decaps(kemCiphertext, kyberSk);
             // The HKDF info label is part of the key derivation. Any change yields a different
             // 32-byte AES key, and decryption of every message fails.
-            byte[] aes = Kdf.HkdfSha256(kyberSharedSecret, null, System.Text.Encoding.UTF8.GetBytes("emailw-aes-key-v1"), 32);
+            byte[] aesKey = Kdf.HkdfSha256(kyberSharedSecret, null, System.Text.Encoding.UTF8.GetBytes("emailw-aes-key-v1"), 32);
 
-            byte[] plainMailJson = Crypto.DecryptAesGcm(aes, ct, iv);
+            byte[] plainMailJson = Crypto.DecryptAesGcm(aesKey, ct, iv);
 
             var env = JsonConvert.DeserializeObject<PlainMailEnvelope>(System.Text.Encoding.UTF8.GetString(plainMailJson))
                       ?? throw new Exception("Decrypted envelope is invalid.");

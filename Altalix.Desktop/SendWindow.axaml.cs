@@ -143,7 +143,7 @@ namespace Altalix.Desktop
                 try
                 {
                     var recipientKey = await ApiClient.GetKyberKeyByEmail(recipientEmail);
-                    pubB64 = recipientKey.Item2;
+                    pubB64 = recipientKey.publicKeyB64;
                 }
                 catch (Exception ex) when (LooksLikeNoKeyFound(ex))
                 {
