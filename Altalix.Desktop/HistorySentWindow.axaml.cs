@@ -233,7 +233,7 @@ public partial class HistorySentWindow : Window
     {
         try
         {
-            var path = (FindControl<Button>("OpenAttachmentButton")?.Tag as string);
+            var path = FindControl<Button>("OpenAttachmentButton")?.Tag as string;
             if (string.IsNullOrWhiteSpace(path))
             {
                 await ShowMessage("Attachment path is missing.");

@@ -218,7 +218,7 @@ namespace Altalix.Desktop
                     cipherB64 = ctAesB64,
                     ivB64 = ivB64,
                     kemCipherB64 = ctB64,
-                    encSuite = "ml-kem-768" as string,
+                    encSuite = "ml-kem-768",
                     attachmentScanToken = scanToken,
                     hasAttachment = _attachmentBytes != null
                 };

@@ -18,8 +18,7 @@ namespace Altalix.Core.Storage
         {
             get
             {
-                string userKey = GetCurrentUserSentFileName();
-                return Path.Combine(SentDir, userKey);
+                return Path.Combine(SentDir, GetCurrentUserSentFileName());
             }
         }
 

@@ -159,7 +159,7 @@ namespace Altalix.Core.Storage
             var importedMetaName = Path.GetFileNameWithoutExtension(importPath);
             var sourceBundleDir = Path.Combine(sourceMetaDir, importedMetaName + "_files");
 
-            var importedAttachmentsDir = Path.Combine(WalletStore.UserAttachmentRoot, "Imported");
+            var importedAttachmentsDir = Path.Combine(UserAttachmentRoot, "Imported");
             Directory.CreateDirectory(importedAttachmentsDir);
             // Items already stored are skipped by the merge below, so their files are not copied again.
             var storedIds = merge ? new HashSet<string>(Load().Select(x => x.Id ?? ""), StringComparer.OrdinalIgnoreCase) : new HashSet<string>();
