@@ -162,7 +162,8 @@ namespace Altalix.Core.Storage
             var importedAttachmentsDir = Path.Combine(UserAttachmentRoot, "Imported");
             Directory.CreateDirectory(importedAttachmentsDir);
             // Items already stored are skipped by the merge below, so their files are not copied again.
-            var storedIds = merge ? new HashSet<string>(Load().Select(x => x.Id ?? ""), StringComparer.OrdinalIgnoreCase) : new HashSet<string>();
+            var current = merge ? Load() : new List<InboxItem>();
+            var existingIds = new HashSet<string>(current.Select(x => x.Id ?? ""), StringComparer.OrdinalIgnoreCase);
 
             foreach (var it in incoming)
             {
@@ -174,7 +175,7 @@ namespace Altalix.Core.Storage
                 {
                     var sourcePath = Path.Combine(sourceBundleDir, it.AttachmentFilePath);
 
-                    if (File.Exists(sourcePath) && !storedIds.Contains(it.Id))
+                    if (File.Exists(sourcePath) && !existingIds.Contains(it.Id))
                     {
                         // Each attachment gets its own folder, so items whose files share a name
                         // never overwrite each other.
@@ -196,9 +197,6 @@ namespace Altalix.Core.Storage
             }
 
             // دمج: نتجنب التكرار بالـ Id
-            var current = Load();
-
-            var existingIds = new HashSet<string>(current.Select(x => x.Id ?? ""), StringComparer.OrdinalIgnoreCase);
             int added = 0;
 
             foreach (var it in incoming)
